@@ -152,7 +152,7 @@ namespace NTAgent.Shared
                 { "description", "NTAgent browser link helper" },
                 { "path", hostPath },
                 { "type", "stdio" },
-                { "allowed_origins", allowedIds.Select((string id) => "chrome-extension://" + id + "/").ToArray() }
+                { "allowed_origins", allowedIds.Select(id => "chrome-extension://" + id + "/").ToArray() }
             };
             WriteUtf8NoBom(manifestPath, _serializer.Serialize(payload));
         }
@@ -194,10 +194,7 @@ namespace NTAgent.Shared
                 List<string> allowedIds = NormalizeIds(item.AllowedIds);
                 if (activeId != "" && !allowedIds.Contains(activeId))
                     allowedIds.Insert(0, activeId);
-                result.Browsers.RemoveAll((BrowserIntegrationBrowserConfiguration entry) =>
-                {
-                    return entry.BrowserKey == browserKey;
-                });
+                result.Browsers.RemoveAll(entry => entry.BrowserKey == browserKey);
                 result.Browsers.Add(new BrowserIntegrationBrowserConfiguration
                 {
                     BrowserKey = browserKey,
@@ -213,10 +210,7 @@ namespace NTAgent.Shared
             BrowserIntegrationConfiguration value,
             string browserKey)
         {
-            return value.Browsers.FirstOrDefault((BrowserIntegrationBrowserConfiguration item) =>
-            {
-                return item.BrowserKey == browserKey;
-            });
+            return value.Browsers.FirstOrDefault(item => item.BrowserKey == browserKey);
         }
 
         private static string NormalizeBrowserKey(string value)
@@ -241,7 +235,7 @@ namespace NTAgent.Shared
         {
             string id = (value ?? "").Trim().ToLowerInvariant();
             if (id.Length != 32) return "";
-            if (!id.All((char ch) => ch >= 'a' && ch <= 'p')) return "";
+            if (!id.All(ch => ch >= 'a' && ch <= 'p')) return "";
             return id;
         }
 
